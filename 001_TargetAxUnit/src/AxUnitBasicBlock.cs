@@ -264,7 +264,7 @@ namespace Target.AxUnit
             return BasicBlockImpl.CreateConvert(resultType, inputType, inputValue);
         }
 
-        public IValue CreateArrayAccess(IType arrayType, IValue arrayInstance, IEnumerable<ValueTuple<IType, IValue>> indices)
+        public IValue CreateArrayAccess(IType arrayType, IValue arrayInstance, IEnumerable<(IType type, IValue value)> indices)
         {
             return BasicBlockImpl.CreateArrayAccess(arrayType, arrayInstance, indices);
         }

@@ -58,7 +58,7 @@ namespace Target.AxUnit
             // If analysis failed or gave no result, the list is empty and no tests are generated,
             // while instrumentation is still set up.
             var tests = this.m_AnalyzerResult.HasErrors || !m_AnalyzerResult.TryGetValue<System.Collections.Generic.IEnumerable<AxUnitTestDeclaration>>(out var t) ? Array.Empty<AxUnitTestDeclaration>() : t;
-            var mockInformation = this.m_AnalyzerResult.HasErrors || !m_AnalyzerResult.TryGetValue<System.Collections.Generic.IEnumerable<MockInformation>>(out var m) ? Array.Empty<MockInformation>() : m;
+            var mockInformation = this.m_AnalyzerResult.HasErrors || !m_AnalyzerResult.TryGetValue<System.Collections.Generic.IEnumerable<global::AxUnit.Analyzer.Mocking.MockInformation>>(out var m) ? Array.Empty<global::AxUnit.Analyzer.Mocking.MockInformation>() : m;
             var testsMetaCollector = new TestsMetaCollector(WriteContentFn);
             var assertCount = tests.SelectMany(tc => tc.Pragmas).Count();
 

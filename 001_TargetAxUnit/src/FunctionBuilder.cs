@@ -29,7 +29,7 @@ namespace Target.AxUnit
         public void Create(Expression<Action<IBasicBlockBuilder>> expression) 
             => expression.Compile().Invoke(m_CurrentBB);
 
-        public void CreateIfThenElse(IValue value, Action<FunctionBuilder> thenFn, Action<FunctionBuilder> elseFn)
+        public void CreateIfThenElse(IValue value, Action<FunctionBuilder> then, Action<FunctionBuilder> @else)
         {
             var thenBB = m_Func.CreateBasicBlockBuilder();
             var elseBB = m_Func.CreateBasicBlockBuilder();
@@ -41,14 +41,14 @@ namespace Target.AxUnit
 
             FinishBB();
             SetCurrentBB(thenBB);
-            thenFn(this);
+            then(this);
 
             // Branches that ended with a return or goto are not given an extra jump to the end
             // block.
             if (!IsFinished()) CreateGoto(endBB);
 
             SetCurrentBB(elseBB);
-            elseFn(this);
+            @else(this);
             
             if (!IsFinished()) CreateGoto(endBB);
 

@@ -8,6 +8,6 @@ namespace Target.AxUnit
     /// <summary>
     /// Builds, per test function declaration, the callback that emits its intrinsic body.
     /// </summary>
-    internal delegate Func<DebugInfo.DebugLocation, IFunction, IBasicBlockBuilder, IReadOnlyCollection<Argument>, IValue>
+    internal delegate Func<AX.Target.Builder.Itf.DebugInfo.DebugLocation, IFunction, IBasicBlockBuilder, IReadOnlyCollection<Argument>, IValue>
         IntrinsicEmitterCallbackFactory(IAxUnitFunctionDeclaration functionDeclaration);
 }

@@ -1,6 +1,6 @@
 using AxUnit.Analyzer;
 using AX.Target.Builder.Itf;
-using static AX.Target.Builder.Itf.DebugInfo;
+using AX.Target.Builder.Itf.DebugInfo;
 
 namespace Target.AxUnit
 {
@@ -30,12 +30,4 @@ namespace Target.AxUnit
         Fb,
         Method,
     }
-
-    internal delegate void TestEnvironment(FunctionBuilder functionBuilder);
-    /// <summary>
-    /// Test IDs are ushort, limiting tests to 65535 plus zero.
-    /// </summary>
-    internal delegate void TestExecution(FunctionBuilder functionBuilder, ushort testId);
-
-    internal delegate void VariableInstantiation(IValue variable, IType variableType);
 }

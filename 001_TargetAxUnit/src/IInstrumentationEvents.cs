@@ -5,7 +5,6 @@ using AX.Target.Builder.Itf;
 
 namespace Target.AxUnit
 {
-    internal delegate void OnMemberDeclared(IType type, string memberName, IType memberType);
     /// <summary>
     /// Hooks called while a module is built, letting instrumentation observe or replace function
     /// declarations, calls and locations.
@@ -31,27 +30,5 @@ namespace Target.AxUnit
         void OnFunctionDeclared(IFunction function, Parameter? returnParameter, IReadOnlyList<Parameter>? parameters);
         void OnTypeDeclared(IType type);
         void OnMemberDeclared(IType type, string memberName, IType memberType);
-    }
-    /// <summary>
-    /// Event side of the instrumentation hooks; subscribers attach here instead of implementing
-    /// every callback.
-    /// </summary>
-    internal interface IInstrumentationEvents
-    {
-        event OnMemberDeclared OnMemberDeclaredEvent;
-        event Action OnFinishEvent;
-        /// <summary>
-        /// Has no matching callback above, so it is raised separately from OnImplementationStart.
-        /// </summary>
-        event Action OnBeforeImplementationStartEvent;
-        event Action OnImplementationStartEvent;
-        event OnSetDeclarationLocation OnSetDeclarationLocationEvent;
-        event OnSetSourceCodeLocation OnSetSourceCodeLocationEvent;
-        event OnFunctionDeclaration OnFunctionDeclarationEvent;
-        event OnFunctionDeclared OnFunctionDeclaredEvent;
-        event OnBasicBlockBegin OnBasicBlockBeginEvent;
-        event OnCreateCall OnCreateCallEvent;
-        event OnCreateVirtualCall OnCreateVirtualCallEvent;
-        event OnTypeDeclared OnTypeDeclaredEvent;
     }
 }

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using AX.Target.Builder.Itf;
-using static AX.Target.Builder.Itf.Factory;
 using AX.Target.Builder.Itf.DebugInfo;
 using AxUnit.Analyzer;
 using AxUnit.Analyzer.Mocking;
-using Evolution.Arithmetic;
-using AxUnit.Misc;
 
 /**
  * This is the actual implementation of the target emitter for target builder.

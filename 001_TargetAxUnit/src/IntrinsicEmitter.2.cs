@@ -1,12 +1,12 @@
 using AX.Target.Builder.Itf;
 using System;
 using System.Collections.Generic;
-using static AX.Target.Builder.Itf.DebugInfo;
+using AX.Target.Builder.Itf.DebugInfo;
 using Attr = AX.Target.Builder.Itf.Attribute;
 
 namespace Target.AxUnit
 {
-    internal class IntrinsicEmitter
+    internal partial class IntrinsicEmitter
     {
         /// <summary>
         /// A function whose body is produced by a callback instead of normal code.
@@ -22,6 +22,8 @@ namespace Target.AxUnit
                 // arguments.
                 EmitIntrinsic = emitFunc;
             }
+
+            public Func<DebugLocation, IFunction, IBasicBlockBuilder, IReadOnlyCollection<Argument>, IValue> EmitIntrinsic { get; }
 
             /// <summary>
             /// Explicit implementation forwards the attribute to the base AddAttribute.

@@ -1,4 +1,3 @@
-using AX.ST.Semantic.Itf.Declarations;
 using AX.Target.Builder.Itf;
 using AxUnit.Analyzer;
 using AxUnit.Analyzer.Mocking;

@@ -1,5 +1,5 @@
 using AX.Target.Builder.Itf;
-using static AX.Target.Builder.Itf.DebugInfo;
+using AX.Target.Builder.Itf.DebugInfo;
 
 namespace Target.AxUnit
 {

@@ -1,4 +1,4 @@
-using static AX.Target.Builder.Itf.DebugInfo;
+using AX.Target.Builder.Itf.DebugInfo;
 using AX.Target.Builder.Itf;
 
 namespace Target.AxUnit

@@ -10,14 +10,14 @@ namespace Target.AxUnit
   /// Orders mocks by a text key built from name, return type and parameters, so equal declarations
   /// compare as zero and the order never depends on culture.
   /// </summary>
-  public class OrderByMockFunction : IComparer<MockInformation>
+  public class OrderByMockFunction : IComparer<global::AxUnit.Analyzer.Mocking.MockInformation>
   {
     /// <summary>
     /// Compares the possibly null first and the possibly null second mock based on their MockFnDeclaration 
     /// first to compare their names and only second compair their types.
     /// </summary>
     /// <inheritdoc />
-    public int Compare(MockInformation x, MockInformation y)
+    public int Compare(global::AxUnit.Analyzer.Mocking.MockInformation x, global::AxUnit.Analyzer.Mocking.MockInformation y)
     {
       string xs = Stringify(x?.MockFnDeclaration);
       string ys = Stringify(y?.MockFnDeclaration);

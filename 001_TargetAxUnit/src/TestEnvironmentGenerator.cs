@@ -149,7 +149,7 @@ namespace Target.AxUnit
             var testFunctions = Tests.Where(t => !t.ParameterTypes.ContainsKey("this")).ToArray();
             var testMethods = Tests.Where(t => t.ParameterTypes.ContainsKey("this")).ToArray();
             var zeroUInt = funcBuilder.CreateImmediate(TypeSystem.UInt8, BitConverter.GetBytes((Int16)0));
-            var succeededValue = funcBuilder.CreateImmediate(TypeSystem.UInt8, BitConverter.GetBytes((Int16)TestStates.Succeded));
+            var succeededValue = funcBuilder.CreateImmediate(TypeSystem.UInt8, BitConverter.GetBytes((Int16)TestStates.Succeeded));
             var failedValue = funcBuilder.CreateImmediate(TypeSystem.UInt8, BitConverter.GetBytes((Int16)TestStates.Failed));
 
             // The assert flag is set to true before any test runs; a failed assertion inside the

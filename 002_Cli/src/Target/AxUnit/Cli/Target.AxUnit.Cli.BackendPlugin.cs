@@ -25,16 +25,16 @@ namespace Target.AxUnit.Cli {
                     new AxUnitBuilder(ctx.GetTargetBuilder("1500", args),
                                       GetSettingsFromArguments(args),
                                       CreateWriteContent(args.Output),
-                                      TestStates.None));
+                                      TestStates.ToBeExecuted));
 
-            // Same wrapping as "axunit", but over the "llvm" builder and with Asserted and Success
-            // test states.
+            // Same wrapping as "axunit", but over the "llvm" builder and with Failed | Succeeded as
+            // the initial test state.
             ctx.RegisterTargetBuilder("axunit-llvm",
                 args =>
                     new AxUnitBuilder(ctx.GetTargetBuilder("llvm", args),
                                       GetSettingsFromArguments(args),
                                       CreateWriteContent(args.Output),
-                                      TestStates.Asserted | TestStates.Success));
+                                      TestStates.Failed | TestStates.Succeeded));
 
             ctx.RegisterAnalyzer(new AxUnitAnalyzer());
         }
