@@ -98,9 +98,9 @@ namespace AX.Stubs
         }
 
         public IFunction AddEntryFunction(FullyQualifiedName name, Scheduling scheduling, Parameter returnParameter = null, IReadOnlyList<Parameter> parameters = null, AttributeContainer attributes = new AttributeContainer())
-            => Add($"entry function ({scheduling?.Kind})", name, returnParameter, parameters);
+            => Add($"{scheduling?.Kind} entry function", name, returnParameter, parameters);
         public IFunction AddEntryFunctionWithTaskConfiguration(FullyQualifiedName name, TaskConfiguration taskConfiguration, Parameter returnParameter = null, IReadOnlyList<Parameter> parameters = null, AttributeContainer attributes = new AttributeContainer())
-            => Add("entry function (task)", name, returnParameter, parameters);
+            => Add("task entry function", name, returnParameter, parameters);
         public IFunction AddFunction(FullyQualifiedName name, Parameter returnParameter = null, IReadOnlyList<Parameter> parameters = null, AttributeContainer attributes = new AttributeContainer())
             => Add("function", name, returnParameter, parameters);
         public IFunction AddExternFunction(FullyQualifiedName name, Parameter returnParameter = null, IReadOnlyList<Parameter> parameters = null, AttributeContainer attributes = new AttributeContainer())

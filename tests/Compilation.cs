@@ -43,5 +43,17 @@ namespace Tests
                 .ToArray();
 
         public string[] Function(string name) => Functions(name).Single();
+
+        /// <summary>Asserts that each fragment stands in a line after the line of the fragment before it.</summary>
+        public static void InOrder(IReadOnlyList<string> lines, params string[] fragments)
+        {
+            var at = 0;
+            foreach (var fragment in fragments)
+            {
+                var found = lines.Skip(at).Select((line, i) => (line, i)).FirstOrDefault(l => l.line.Contains(fragment));
+                Xunit.Assert.True(found.line != null, $"'{fragment}' not found after line {at} of:\n{string.Join("\n", lines)}");
+                at += found.i + 1;
+            }
+        }
     }
 }

@@ -496,10 +496,10 @@ namespace Target.AxUnit
             var result = ctx.Create(b => b.CreateBitwiseNegation(this.Module.TypeSystem.Bool, assertResultValue));
             
             
-            // This check compares the total buffer size against a constant 4 and ignores the
-            // current position, so it holds for any size of 4 or more. It writes 4 bytes: a 2 byte
-            // id, a 1 byte comparer and a 1 byte datatype.
+            // The record is 4 bytes: a 2 byte id, a 1 byte comparer and a 1 byte datatype. It must
+            // fit between the current position and the end of the buffer.
             var neededSpaceInGlobalAssertBuffer = ctx.CreateImmediate(UInt16Type, ShortBytes(4));
+            neededSpaceInGlobalAssertBuffer = ctx.Create(b => b.CreateAdd(UInt16Type, neededSpaceInGlobalAssertBuffer, GlobalSectionPos));
             var neddedSpaceDoesNotExceedArrayBoundary = ctx.Create(b => b.CreateCompareGreaterEqualThan(UInt16Type, GlobalAssertBufferSize, neededSpaceInGlobalAssertBuffer));
  
                 if (!WriteToBuffer.TryGetValue(UInt16Type, out var writeToArrayFunc_uint16)) throw new Exception("Could not find a vital function in ByteArrayConverter.st!");
