@@ -254,12 +254,14 @@ namespace Target.AxUnit
 
         public IInterfaceTypeBuilder AddAttribute(in Attribute attribute)
         {
-            return InterfaceTypeBuilder.AddAttribute(attribute);
+            InterfaceTypeBuilder.AddAttribute(attribute);
+            return this;
         }
 
         public IInterfaceTypeBuilder AddBaseInterface(IType @interface)
         {
-            return InterfaceTypeBuilder.AddBaseInterface(@interface);
+            InterfaceTypeBuilder.AddBaseInterface(@interface);
+            return this;
         }
 
         public (IType Type, IVirtualFunctionResolver ImplementationResolver) Build()
@@ -275,7 +277,8 @@ namespace Target.AxUnit
 
         public IInterfaceTypeBuilder SetFunctionCount(int count)
         {
-            return InterfaceTypeBuilder.SetFunctionCount(count);
+            InterfaceTypeBuilder.SetFunctionCount(count);
+            return this;
         }
     }
 
@@ -295,7 +298,8 @@ namespace Target.AxUnit
 
         public IStructuredTypeBuilder AddAttribute(in Attribute attribute)
         {
-            return StructuredTypeBuilder.AddAttribute(attribute);
+            StructuredTypeBuilder.AddAttribute(attribute);
+            return this;
         }
 
         public IClassDescriptorBuilder GetClassDescriptorBuilder()
@@ -306,18 +310,21 @@ namespace Target.AxUnit
         public IStructuredTypeBuilder AddStartMember(string name, IType memberType, IInitializer? defaultInitializer = null)
         {
             InstrumentationCallbacks.OnMemberDeclared(GetForwardDeclaration(), name, memberType);
-            return StructuredTypeBuilder.AddStartMember(name, memberType, defaultInitializer);
+            StructuredTypeBuilder.AddStartMember(name, memberType, defaultInitializer);
+            return this;
         }
 
         public IStructuredTypeBuilder AddMember(string name, IType memberType, IInitializer? defaultInitializer = null)
         {
             InstrumentationCallbacks.OnMemberDeclared(GetForwardDeclaration(), name, memberType);
-            return StructuredTypeBuilder.AddMember(name, memberType, defaultInitializer);
+            StructuredTypeBuilder.AddMember(name, memberType, defaultInitializer);
+            return this;
         }
 
         public IStructuredTypeBuilder AddMemberAttribute(in Attribute attribute, string name)
         {
-            return StructuredTypeBuilder.AddMemberAttribute(attribute, name);
+            StructuredTypeBuilder.AddMemberAttribute(attribute, name);
+            return this;
         }
 
         public IType GetForwardDeclaration()
@@ -345,7 +352,8 @@ namespace Target.AxUnit
 
         public IClassDescriptorBuilder SetBaseClass(IType baseClass)
         {
-            return ClassDescriptorBuilder.SetBaseClass(baseClass);
+            ClassDescriptorBuilder.SetBaseClass(baseClass);
+            return this;
         }
 
         public IImplementationResolver AddInterface(IType interfaceType)
@@ -355,7 +363,8 @@ namespace Target.AxUnit
 
         public IClassDescriptorBuilder SetVirtualFunctionCount(int count)
         {
-            return ClassDescriptorBuilder.SetVirtualFunctionCount(count);
+            ClassDescriptorBuilder.SetVirtualFunctionCount(count);
+            return this;
         }
 
         public IVirtualFunctionResolver Build()

@@ -254,7 +254,7 @@ namespace Target.AxUnit
             var hashset = new HashSet<IFunction>(mockInfos.SelectMany(mo => mo.Mocks.Select(mock => mock.Value.MockFn)));
             foreach (var func in hashset)
             {
-                PayloadMap.Add(func, module.CreateGlobalVariable(PayloadPrefix + number.ToString(), this.PayloadType, null));
+                PayloadMap.Add(func, module.CreateGlobalVariable(PayloadPrefix + PayloadMap.Count.ToString(), this.PayloadType, null));
             }
             foreach (var mockInfo in mockInfos)
             {
