@@ -85,10 +85,8 @@ namespace Example
             var library = new Library(module);
             var scope = module.GetDebugInfoBuilder().GetRootScope();
 
-            var add = Declare(module, "Add", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
-            scope.AddFunctionDI(add, At(File, 1));
-            var addMock = Declare(module, "AddMock", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
-            scope.AddFunctionDI(addMock, At(File, 4));
+            var add = Declare(module, File, 1, "Add", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
+            var addMock = Declare(module, File, 4, "AddMock", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
             var fixtureBuilder = ts.CreateStructuredTypeBuilder("MyTests");
             fixtureBuilder.GetClassDescriptorBuilder().Build();
             var fixture = fixtureBuilder.Build();

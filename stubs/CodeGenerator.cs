@@ -2,7 +2,6 @@
 // what it is given (types, globals with their initializers, functions with their parameters and
 // blocks of instructions, resolver bindings and debug info) and, when the module finishes, writes it
 // all as a plain text listing, one file named after the module, into the output. It generates no code.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

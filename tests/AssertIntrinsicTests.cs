@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using AX.Target.Builder.Itf;
 using AxUnit.Analyzer;
@@ -13,8 +12,7 @@ namespace Tests
     {
         private const string File = "asserts.st";
 
-        private static AxUnitAnalyzerResult Analysis() => new AxUnitAnalyzerResult()
-            .Set<IEnumerable<AxUnitTestDeclaration>>(new[] { new AxUnitTestDeclaration("TestAsserts", File, 1, new AxUnitPragma("{Test}")) });
+        private static AxUnitAnalyzerResult Analysis() => Compilation.Analysis(new AxUnitTestDeclaration("TestAsserts", File, 1, new AxUnitPragma("{Test}")));
 
         /// <summary>A test that asserts Equal, NotEqual, GreaterThan and LessThan on INT, and Equal on STRING.</summary>
         private static void Compile(IModule module)
@@ -23,20 +21,19 @@ namespace Tests
             var library = new Example.Sample.Library(module);
             var asserts = new[]
             {
-                library.Equal,
-                Declare(module, "AxUnit.Assert.NotEqual", null, ("expected", ts.Int16), ("actual", ts.Int16)),
-                Declare(module, "AxUnit.Assert.GreaterThan", null, ("left", ts.Int16), ("right", ts.Int16)),
-                Declare(module, "AxUnit.Assert.LessThan", null, ("left", ts.Int16), ("right", ts.Int16)),
+                (library.Equal, "expected", "actual"),
+                (Declare(module, "AxUnit.Assert.NotEqual", null, ("expected", ts.Int16), ("actual", ts.Int16)), "expected", "actual"),
+                (Declare(module, "AxUnit.Assert.GreaterThan", null, ("left", ts.Int16), ("right", ts.Int16)), "left", "right"),
+                (Declare(module, "AxUnit.Assert.LessThan", null, ("left", ts.Int16), ("right", ts.Int16)), "left", "right"),
             };
             var equalString = Declare(module, "AxUnit.Assert.Equal", null, ("expected", library.String), ("actual", library.String));
-            var test = Declare(module, "TestAsserts", null);
-            module.GetDebugInfoBuilder().GetRootScope().AddFunctionDI(test, At(File, 1));
+            var test = Declare(module, File, 1, "TestAsserts", null);
 
             IValue Int(short value) => test.CreateImmediate(ts.Int16, Example.Sample.Int(value));
-            Action<IBasicBlockBuilder> Call(IFunction assert, IValue left, IValue right)
-                => b => b.CreateCall(assert, new[] { new Argument(assert.Name.LocalName == "Equal" || assert.Name.LocalName == "NotEqual" ? "expected" : "left", left), new Argument(assert.Name.LocalName.EndsWith("Than") ? "right" : "actual", right) });
+            Action<IBasicBlockBuilder> Call((IFunction Assert, string Left, string Right) assert, IValue left, IValue right)
+                => b => b.CreateCall(assert.Assert, new[] { new Argument(assert.Left, left), new Argument(assert.Right, right) });
             Body(test, File, asserts.Select((assert, i) => (i + 2, Call(assert, Int(1), Int(2))))
-                .Append((6, Call(equalString, library.Text(test, "a"), library.Text(test, "b")))).ToArray());
+                .Append((6, Call((equalString, "expected", "actual"), library.Text(test, "a"), library.Text(test, "b")))).ToArray());
         }
 
         [Fact]

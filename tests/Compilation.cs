@@ -33,6 +33,9 @@ namespace Tests
             return compilation;
         }
 
+        /// <summary>An analysis result that holds these test declarations.</summary>
+        public static AxUnitAnalyzerResult Analysis(params AxUnitTestDeclaration[] tests) => new AxUnitAnalyzerResult().Set<IEnumerable<AxUnitTestDeclaration>>(tests);
+
         public static Compilation Sample(params string[] args) => Run(Example.Sample.Analysis(), Example.Sample.Compile, args);
 
         /// <summary>The listing's lines of each function of that name, its header first.</summary>

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using AX.Target.Builder.Itf;
 using AxUnit.Analyzer;
@@ -32,18 +31,13 @@ namespace Tests
         [Fact]
         public void EveryBlockOfUserCodeGetsAProbe_TheArrayOneElementAProbe_AndCoverageMetaListsThem()
         {
-            var analysis = new AxUnitAnalyzerResult().Set<IEnumerable<AxUnitTestDeclaration>>(new[] { new AxUnitTestDeclaration("TestAbs", File, 10, new AxUnitPragma("{Test}")) });
-            var compilation = Run(analysis, module =>
+            var compilation = Run(Analysis(new AxUnitTestDeclaration("TestAbs", File, 10, new AxUnitPragma("{Test}"))), module =>
             {
                 var ts = module.TypeSystem;
                 var library = new Example.Sample.Library(module);
-                var scope = module.GetDebugInfoBuilder().GetRootScope();
-                var abs = Declare(module, "Abs", ts.Int16, ("x", ts.Int16));
-                scope.AddFunctionDI(abs, At(File, 1));
-                var test = Declare(module, "TestAbs", null);
-                scope.AddFunctionDI(test, At(File, 10));
-                var helper = Declare(module, "AxUnit.Helper", null);
-                scope.AddFunctionDI(helper, At(File, 20));
+                var abs = Declare(module, File, 1, "Abs", ts.Int16, ("x", ts.Int16));
+                var test = Declare(module, File, 10, "TestAbs", null);
+                var helper = Declare(module, File, 20, "AxUnit.Helper", null);
 
                 Blocks(abs, new[] { 2, 3 }, new[] { 4 }, new[] { 5, 6 });
                 Blocks(test, new[] { 11 }, new[] { 12 });

@@ -17,21 +17,11 @@ namespace Tests
         private static AxUnitFunctionDeclaration Fn(string name, string returnType, params (string, string)[] parameters) => new AxUnitFunctionDeclaration(name, returnType, parameters);
 
         private static Compilation Run(string testName, IEnumerable<MockInformation> mocks, Action<IModule, Example.Sample.Library, IFunction> compile)
-            => Compilation.Run(new AxUnitAnalyzerResult()
-                .Set<IEnumerable<AxUnitTestDeclaration>>(new[] { new AxUnitTestDeclaration(testName, File, 1, new AxUnitPragma("{Test}")) })
-                .Set(mocks), module =>
+            => Compilation.Run(Analysis(new AxUnitTestDeclaration(testName, File, 1, new AxUnitPragma("{Test}"))).Set(mocks), module =>
                 {
                     var library = new Example.Sample.Library(module);
                     compile(module, library, library.Mock);
                 });
-
-        /// <summary>Declares a function with its debug info at the given line.</summary>
-        private static IFunction Declare(IModule module, int line, string name, IType returnType, params (string, IType)[] parameters)
-        {
-            var function = Example.Compiler.Declare(module, name, returnType, parameters);
-            module.GetDebugInfoBuilder().GetRootScope().AddFunctionDI(function, At(File, line));
-            return function;
-        }
 
         private static IValue Text(IFunction caller, IModule module, string text) => caller.CreateImmediate(module.TypeSystem.GetType("STRING"), System.Text.Encoding.ASCII.GetBytes(text));
 
@@ -47,13 +37,13 @@ namespace Tests
             {
                 var ts = module.TypeSystem;
                 var payloadType = ts.GetType("ref_to AxUnit.Mocking.IPayload");
-                var mockWithPayload = Example.Compiler.Declare(module, "AxUnit.Mocking.Mock", null, ("mockeeFn", library.String), ("mockFn", library.String), ("payload", payloadType));
-                var getPayload = Example.Compiler.Declare(module, "AxUnit.Mocking.GetPayload", payloadType);
-                var test = Declare(module, 1, "TestMock", null);
-                var addFn = Declare(module, 10, "Add", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
-                var addMock = Declare(module, 20, "AddMock", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
-                var addMockWithPayload = Declare(module, 30, "AddMockWithPayload", ts.Int16, ("b", ts.Int16));
-                var user = Declare(module, 40, "UseAdd", ts.Int16);
+                var mockWithPayload = Declare(module, "AxUnit.Mocking.Mock", null, ("mockeeFn", library.String), ("mockFn", library.String), ("payload", payloadType));
+                var getPayload = Declare(module, "AxUnit.Mocking.GetPayload", payloadType);
+                var test = Declare(module, File, 1, "TestMock", null);
+                var addFn = Declare(module, File, 10, "Add", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
+                var addMock = Declare(module, File, 20, "AddMock", ts.Int16, ("a", ts.Int16), ("b", ts.Int16));
+                var addMockWithPayload = Declare(module, File, 30, "AddMockWithPayload", ts.Int16, ("b", ts.Int16));
+                var user = Declare(module, File, 40, "UseAdd", ts.Int16);
                 Argument[] Args(IFunction caller) => new[] { new Argument("a", caller.CreateImmediate(ts.Int16, Example.Sample.Int(1))), new Argument("b", caller.CreateImmediate(ts.Int16, Example.Sample.Int(2))) };
 
                 Body(test, File,
@@ -100,9 +90,9 @@ namespace Tests
                 var ts = module.TypeSystem;
                 var counterType = ts.CreateStructuredTypeBuilder("Counter").AddMember("count", ts.Int16).AddMember("step", ts.Int16).Build();
                 var counterMockType = ts.CreateStructuredTypeBuilder("CounterMock").AddMember("count", ts.Int16).AddMember("step", ts.Int16).Build();
-                var test = Declare(module, 1, "TestFb", null);
-                var counter = Declare(module, 10, "Counter", null, ("this", counterType));
-                var counterMock = Declare(module, 20, "CounterMock", null, ("this", counterMockType));
+                var test = Declare(module, File, 1, "TestFb", null);
+                var counter = Declare(module, File, 10, "Counter", null, ("this", counterType));
+                var counterMock = Declare(module, File, 20, "CounterMock", null, ("this", counterMockType));
 
                 Body(test, File,
                     (2, b => b.CreateCall(mock, new[] { new Argument("mockeeFn", Text(test, module, "Counter")), new Argument("mockFn", Text(test, module, "CounterMock")) })),
@@ -133,9 +123,9 @@ namespace Tests
                 var ts = module.TypeSystem;
                 var calculator = ts.CreateStructuredTypeBuilder("Calculator").Build();
                 var fixture = ts.CreateStructuredTypeBuilder("MyTests").Build();
-                var calc = Declare(module, 10, "Calculator.Calc", ts.Int16, ("this", calculator), ("x", ts.Int16));
-                var calcMock = Declare(module, 20, "MyTests.CalcMock", ts.Int16, ("this", fixture), ("x", ts.Int16));
-                var test = Declare(module, 1, "MyTests.TestMethod", null, ("this", fixture));
+                var calc = Declare(module, File, 10, "Calculator.Calc", ts.Int16, ("this", calculator), ("x", ts.Int16));
+                var calcMock = Declare(module, File, 20, "MyTests.CalcMock", ts.Int16, ("this", fixture), ("x", ts.Int16));
+                var test = Declare(module, File, 1, "MyTests.TestMethod", null, ("this", fixture));
 
                 Body(test, File,
                     (2, b => b.CreateCall(mock, new[] { new Argument("mockeeFn", Text(test, module, "Calculator.Calc")), new Argument("mockFn", Text(test, module, "MyTests.CalcMock")) })),

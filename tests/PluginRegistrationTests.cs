@@ -1,8 +1,5 @@
-using System;
-using System.IO;
 using System.Linq;
 using AX.ST.Compiler.BackendPlugin.Itf;
-using AX.Stubs;
 using McMaster.Extensions.CommandLineUtils;
 using Xunit;
 
@@ -15,8 +12,7 @@ namespace Tests
         [InlineData("axunit-llvm", "llvm", "UInt8 [03]", false)]
         public void TargetWrapsItsCodeGenerator_WithItsInitialTestState_AndCoverageOnlyOnRequest(string target, string codeGenerator, string initialState, bool coverage)
         {
-            var ctx = new StCompilerPluginContext(new CommandLineApplication());
-            ctx.LoadPlugin(System.Reflection.Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Target.AxUnit.Cli.BackendPlugin.dll")));
+            var ctx = Example.Compiler.LoadPlugin(new CommandLineApplication());
             Assert.Equal(codeGenerator, ctx.GetTargetBuilder(target, new CreateTargetBuilderParams(ctx.App.Options, null)).TargetId);
             Assert.Contains(ctx.Analyzers, a => a is AxUnit.Analyzer.AxUnitAnalyzer);
 

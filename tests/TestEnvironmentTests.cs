@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using AX.ST.Semantic.Model.Declarations;
 using AX.Target.Builder.Itf;
@@ -18,14 +17,11 @@ namespace Tests
         /// A test method of a fixture class, declared first, and a free test function with two
         /// test cases, the second with a SINT literal for its INT parameter.
         /// </summary>
-        private static AxUnitAnalyzerResult Analysis() => new AxUnitAnalyzerResult()
-            .Set<IEnumerable<AxUnitTestDeclaration>>(new[]
-            {
-                new AxUnitTestDeclaration("TestFree", File, 5,
-                    new AxUnitPragma("{Test(x := 1)}", new AxUnitParameterDeclaration("x", PredefinedTypeDeclarations.Int, Example.Sample.Int(1), false)),
-                    new AxUnitPragma("{Test(x := SINT#2)}", new AxUnitParameterDeclaration("x", PredefinedTypeDeclarations.SInt, new byte[] { 2 }, true))),
-                new AxUnitTestDeclaration("Fixture.TestMethod", File, 2, new AxUnitPragma("{Test}")),
-            });
+        private static AxUnitAnalyzerResult Analysis() => Compilation.Analysis(
+            new AxUnitTestDeclaration("TestFree", File, 5,
+                new AxUnitPragma("{Test(x := 1)}", new AxUnitParameterDeclaration("x", PredefinedTypeDeclarations.Int, Example.Sample.Int(1), false)),
+                new AxUnitPragma("{Test(x := SINT#2)}", new AxUnitParameterDeclaration("x", PredefinedTypeDeclarations.SInt, new byte[] { 2 }, true))),
+            new AxUnitTestDeclaration("Fixture.TestMethod", File, 2, new AxUnitPragma("{Test}")));
 
         private static void Compile(IModule module)
         {
@@ -35,8 +31,7 @@ namespace Tests
             var fixture = ts.CreateStructuredTypeBuilder("Fixture").AddMember("count", ts.Int16).Build();
             var method = Declare(module, "Fixture.TestMethod", null, ("this", fixture));
             scope.AddClassDI(fixture, At(File, 1)).AddMethodDI(method, At(File, 2));
-            var free = Declare(module, "TestFree", null, ("x", ts.Int16));
-            scope.AddFunctionDI(free, At(File, 5));
+            var free = Declare(module, File, 5, "TestFree", null, ("x", ts.Int16));
 
             Body(method, File, (3, b => b.CreateAssign(ts.Int16, b.CreateMemberAccess(fixture, method.CreateNamedValue("this", fixture), "count"), method.CreateImmediate(ts.Int16, Example.Sample.Int(1)))));
             Body(free, File, (6, b => b.CreateCall(library.Equal, new[] { new Argument("expected", free.CreateImmediate(ts.Int16, Example.Sample.Int(1))), new Argument("actual", free.CreateNamedValue("x", ts.Int16)) })));
