@@ -48,7 +48,7 @@ namespace Tests
             InOrder(compilation.Function("axunit_TestEnvironmentOB"), "cyclic entry function", "call axunit_TestEnvironment()");
             InOrder(compilation.Function("axunit_TestEnvironment"),
                 "assign Bool @GlobalAssertValue := imm Bool [01]",
-                "eq Int16 @axunit_TestsExecuted, imm UInt16 [00 00]",
+                "eq Int16 @axunit_TestsExecuted, imm Int16 [00 00]",
                 "assign UInt16 @axunit_assertionData_Size := imm UInt16 [FA 00]",
                 "ge Int16 @axunit_TestsExecuted, imm Int16 [03 00]", "return",
                 // The free function's two cases, by name and with the SINT literal converted to INT ...

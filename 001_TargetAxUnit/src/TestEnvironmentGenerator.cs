@@ -142,7 +142,7 @@ namespace Target.AxUnit
             var funcBuilder = new FunctionBuilder(testEnvFc);
 
             var trueValue = funcBuilder.CreateImmediate(TypeSystem.Bool, new byte[] { 1 });
-            var zeroInt16 = funcBuilder.CreateImmediate(TypeSystem.UInt16, BitConverter.GetBytes((Int16)0));
+            var zeroInt16 = funcBuilder.CreateImmediate(TypeSystem.Int16, BitConverter.GetBytes((Int16)0));
             var nrOfTests = funcBuilder.CreateImmediate(TypeSystem.Int16, BitConverter.GetBytes((Int16)Tests.Count));
             // Free functions are tried before methods, so all non-method tests run in earlier
             // cycles than method tests.

@@ -60,8 +60,11 @@ namespace Target.AxUnit.Cli {
         private static WriteContent CreateWriteContent(IOutput output) {
             return (name, callback) => {
                 Stream stream = output.CreateOrOpenStream(name, true, false);
-                callback(stream);
-                stream.Close();
+                try {
+                    callback(stream);
+                } finally {
+                    stream.Close();
+                }
             };
         }
     }
